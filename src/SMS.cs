@@ -491,6 +491,9 @@ namespace SMSService
         private static void Main()
         {
             ServiceBase.Run(new ServiceBase[] { new SMSService() });
+            // Mono's queue provider keeps a foreground connection thread, so end the process once
+            // the service has stopped.
+            Environment.Exit(0);
         }
     }
 }
