@@ -492,8 +492,8 @@ namespace SMSService
         {
             ServiceBase.Run(new ServiceBase[] { new SMSService() });
             // Mono's queue provider keeps a foreground connection thread, so end the process once
-            // the service has stopped.
-            Environment.Exit(0);
+            // the service has stopped, leaving mono-service a moment to remove its lock file.
+            new Thread(() => { Thread.Sleep(1000); Environment.Exit(0); }) { IsBackground = true }.Start();
         }
     }
 }
