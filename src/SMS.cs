@@ -160,8 +160,9 @@ namespace SMSService
 
         /// <summary>
         /// Reader loop run on its own thread. It hands each available record to the thread pool and
-        /// sleeps intTimer milliseconds when the queue is empty. An exception ends the loop, and
-        /// with it all reading, until the service restarts.
+        /// sleeps intTimer milliseconds when the queue is empty. A record that cannot be read or
+        /// handed on, such as one shorter than 22 bytes, is logged and skipped. Any other exception
+        /// ends the loop, and with it all reading, until the service restarts.
         /// </summary>
         private void SMSSender()
         {
@@ -175,15 +176,22 @@ namespace SMSService
                 {
                     if (ObjRead.IsDataAvailable)
                     {
-                        byte[] buffer = new byte[9300];
-                        string strData = ObjRead.ReadToByteString();
-                        // The preallocated 9300-byte array is replaced here. The buffer length is
-                        // the byte length of the record string.
-                        buffer = Encoding.ASCII.GetBytes(strData);
-                        Encoding.ASCII.GetString(buffer, 10, 12).TrimEnd(new char[1]);
-                        // Each record is processed concurrently on the pool. Processing order is
-                        // not guaranteed to match queue order.
-                        ThreadPool.QueueUserWorkItem(new WaitCallback(this.ProcessReadQueueData), buffer);
+                        try
+                        {
+                            byte[] buffer = new byte[9300];
+                            string strData = ObjRead.ReadToByteString();
+                            // The preallocated 9300-byte array is replaced here. The buffer length is
+                            // the byte length of the record string.
+                            buffer = Encoding.ASCII.GetBytes(strData);
+                            Encoding.ASCII.GetString(buffer, 10, 12).TrimEnd(new char[1]);
+                            // Each record is processed concurrently on the pool. Processing order is
+                            // not guaranteed to match queue order.
+                            ThreadPool.QueueUserWorkItem(new WaitCallback(this.ProcessReadQueueData), buffer);
+                        }
+                        catch (Exception exception1)
+                        {
+                            LogWriter.WriteLog("SMSService.cs", "SMSSender", exception1.ToString().Trim());
+                        }
                     }
                     else
                     {
@@ -272,172 +280,180 @@ namespace SMSService
         /// <summary>
         /// Unpacks one fixed-width ASCII record taken off the queue. Every field is read at a fixed
         /// offset and length, and trailing NUL padding is trimmed. Encoding.ASCII.GetString throws
-        /// if offset plus length runs past the buffer, so a short record fails this work item.
+        /// if offset plus length runs past the buffer, so a short record fails this work item. Any
+        /// failure is logged and ends this work item only.
         /// </summary>
         private void ProcessReadQueueData(object _baProcessedData)
         {
-            byte[] baProcessedData = (byte[])_baProcessedData;
-            string sPasswordMailerRefNo = string.Empty;
-            string sMessageUtilityId = string.Empty;
-            string strAppCode = string.Empty;
-            string strReferenceNo = string.Empty;
-            string strTransactionNo = string.Empty;
-            string strApplicationNo = string.Empty;
-            string strCurProductCode = string.Empty;
-            string strCountMobileNo = string.Empty;
-            string strCountEmailId = string.Empty;
-            string strBroadcastMessageCodeTemplateCode = string.Empty;
-            string strMobileNo = string.Empty;
-            string strMessage = string.Empty;
-            string strSubject = string.Empty;
-            string strAllAttachemtns = string.Empty;
-            string strReceiverEMailID = string.Empty;
-            string strProductCode = string.Empty;
-            string strGeneratingSystemCode = string.Empty;
-            string strBroadCastCodes = string.Empty;
-            string strPlainText = string.Empty;
-            string strSingleMode = string.Empty;
-            bool blnSendSMSMobileNoEmailId = false;
-            string sDispatched = string.Empty;
-            // The legacy layout has no product code field. The other layout puts a 10-byte product
-            // code at 10..19, which moves every later field 10 bytes on. For example, the
-            // reference number sits at 10..21 in the legacy layout and at 20..31 in the other.
-            if (sLegacyIdentifier == "Y")
-			{
-                strAppCode = Encoding.ASCII.GetString(baProcessedData, 0, 10).TrimEnd(new char[1]);
-                strReferenceNo = Encoding.ASCII.GetString(baProcessedData, 10, 12).TrimEnd(new char[1]);
-                if ((strAppCode.Equals(SMSService.strPasswordMailerAppCode) || (strAppCode.Equals(SMSService.strPTNAppCode))))
-                {
-                    // Password-mailer and PTN records share the 12-byte slot at 22..33 with the
-                    // messaging-utility id. Which variable gets it depends only on the app code.
-                    sPasswordMailerRefNo = Encoding.ASCII.GetString(baProcessedData, 22, 12).TrimEnd(new char[1]);
-                }
-                else if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
-                {
-                    sMessageUtilityId = Encoding.ASCII.GetString(baProcessedData, 22, 12).TrimEnd(new char[1]);
-                }
-                strTransactionNo = Encoding.ASCII.GetString(baProcessedData, 34, 70).TrimEnd(new char[1]);
-                strApplicationNo = Encoding.ASCII.GetString(baProcessedData, 104, 30).TrimEnd(new char[1]);
-                strBroadcastMessageCodeTemplateCode = Encoding.ASCII.GetString(baProcessedData, 134, 50).TrimEnd(new char[1]);
-                strMobileNo = Encoding.ASCII.GetString(baProcessedData, 184, 40).TrimEnd(new char[1]);
-                strCountMobileNo = Encoding.ASCII.GetString(baProcessedData, 224, 12).TrimEnd(new char[1]);
-                strCountEmailId = Encoding.ASCII.GetString(baProcessedData, 236, 5).TrimEnd(new char[1]);
-                strReceiverEMailID = Encoding.ASCII.GetString(baProcessedData, 241, 20).TrimEnd(new char[1]);
-                strSubject = Encoding.ASCII.GetString(baProcessedData, 261, 50).TrimEnd(new char[1]);
-                strCurProductCode = Encoding.ASCII.GetString(baProcessedData, 311, 12).TrimEnd(new char[1]);
-                strAllAttachemtns = Encoding.ASCII.GetString(baProcessedData, 323, 800).TrimEnd(new char[1]);
-                strMessage = Encoding.ASCII.GetString(baProcessedData, 1123, 800).TrimEnd(new char[1]);
-                // Messaging-utility records reuse the message field with a length of 8000 instead
-                // of 800, and append more fields after it. In the legacy layout the message runs
-                // 1123..9122, the generating system code 9123..9172, the mode 9173..9174,
-                // broadcast codes 9175..9274 and plain text at 9275, so such a record needs at
-                // least 9276 bytes.
-                if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
-                {
-                    strMessage = Encoding.ASCII.GetString(baProcessedData, 1123, 8000).TrimEnd(new char[1]);
-                    strGeneratingSystemCode = Encoding.ASCII.GetString(baProcessedData, 9123, 50).TrimEnd(new char[1]);
-                    strSingleMode = Encoding.ASCII.GetString(baProcessedData, 9173, 2).TrimEnd(new char[1]);
-                    if (!strSingleMode.Trim().Equals("PR"))
-                    {
-
-                        strBroadCastCodes = Encoding.ASCII.GetString(baProcessedData, 9175, 100).TrimEnd(new char[1]);
-                        strPlainText = Encoding.ASCII.GetString(baProcessedData, 9275, 1).TrimEnd(new char[1]);
-                    }
-                }
-            }
-            else
-			{
-                strAppCode = Encoding.ASCII.GetString(baProcessedData, 0, 10).TrimEnd(new char[1]);
-                strProductCode = Encoding.ASCII.GetString(baProcessedData, 10, 10).TrimEnd(new char[1]);
-                strReferenceNo = Encoding.ASCII.GetString(baProcessedData, 20, 12).TrimEnd(new char[1]);
-                if ((strAppCode.Equals(SMSService.strPasswordMailerAppCode) || (strAppCode.Equals(SMSService.strPTNAppCode))))
-                {
-                    sPasswordMailerRefNo = Encoding.ASCII.GetString(baProcessedData, 32, 12).TrimEnd(new char[1]);
-                }
-                else if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
-                {
-                    sMessageUtilityId = Encoding.ASCII.GetString(baProcessedData, 32, 12).TrimEnd(new char[1]);
-                }
-                strTransactionNo = Encoding.ASCII.GetString(baProcessedData, 44, 70).TrimEnd(new char[1]);
-                strApplicationNo = Encoding.ASCII.GetString(baProcessedData, 114, 30).TrimEnd(new char[1]);
-                strBroadcastMessageCodeTemplateCode = Encoding.ASCII.GetString(baProcessedData, 144, 50).TrimEnd(new char[1]);
-                strMobileNo = Encoding.ASCII.GetString(baProcessedData, 194, 40).TrimEnd(new char[1]);
-                strCountMobileNo = Encoding.ASCII.GetString(baProcessedData, 234, 12).TrimEnd(new char[1]);
-                strCountEmailId = Encoding.ASCII.GetString(baProcessedData, 246, 5).TrimEnd(new char[1]);
-                strReceiverEMailID = Encoding.ASCII.GetString(baProcessedData, 251, 20).TrimEnd(new char[1]);
-                strSubject = Encoding.ASCII.GetString(baProcessedData, 271, 50).TrimEnd(new char[1]);
-                strCurProductCode = Encoding.ASCII.GetString(baProcessedData, 321, 12).TrimEnd(new char[1]);
-                strAllAttachemtns = Encoding.ASCII.GetString(baProcessedData, 333, 800).TrimEnd(new char[1]);
-                strMessage = Encoding.ASCII.GetString(baProcessedData, 1133, 800).TrimEnd(new char[1]);
-                // Same extension as the legacy branch, shifted by 10. The message runs 1133..9132
-                // and the mode sits at 9183..9184. Broadcast codes (9185..9284) and plain text
-                // (9285) are read only when the mode is not "PR", so a "PR" record may stop at
-                // 9185 bytes.
-                if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
-                {
-                    strMessage = Encoding.ASCII.GetString(baProcessedData, 1133, 8000).TrimEnd(new char[1]);
-                    strGeneratingSystemCode = Encoding.ASCII.GetString(baProcessedData, 9133, 50).TrimEnd(new char[1]);
-                    strSingleMode = Encoding.ASCII.GetString(baProcessedData, 9183, 2).TrimEnd(new char[1]);
-                    if (!strSingleMode.Trim().Equals("PR"))
-                    {
-                        strBroadCastCodes = Encoding.ASCII.GetString(baProcessedData, 9185, 100).TrimEnd(new char[1]);
-                        strPlainText = Encoding.ASCII.GetString(baProcessedData, 9285, 1).TrimEnd(new char[1]);
-                    }
-                }
-            }
-           
-            // When API sending is off, nothing is sent here. The dispatch flag stays false, so the
-            // log row below records "N".
-            if (strSMSThroughAPI.ToUpper().Equals("Y"))
+            try
             {
-                if ((strAppCode.Equals(SMSService.strPasswordMailerAppCode) || (strAppCode.Equals(SMSService.strPTNAppCode))))
-                {
-                    blnSendSMSMobileNoEmailId = Function.SendMessageThroughAPI(strMobileNo, strMessage, false);
+                byte[] baProcessedData = (byte[])_baProcessedData;
+                string sPasswordMailerRefNo = string.Empty;
+                string sMessageUtilityId = string.Empty;
+                string strAppCode = string.Empty;
+                string strReferenceNo = string.Empty;
+                string strTransactionNo = string.Empty;
+                string strApplicationNo = string.Empty;
+                string strCurProductCode = string.Empty;
+                string strCountMobileNo = string.Empty;
+                string strCountEmailId = string.Empty;
+                string strBroadcastMessageCodeTemplateCode = string.Empty;
+                string strMobileNo = string.Empty;
+                string strMessage = string.Empty;
+                string strSubject = string.Empty;
+                string strAllAttachemtns = string.Empty;
+                string strReceiverEMailID = string.Empty;
+                string strProductCode = string.Empty;
+                string strGeneratingSystemCode = string.Empty;
+                string strBroadCastCodes = string.Empty;
+                string strPlainText = string.Empty;
+                string strSingleMode = string.Empty;
+                bool blnSendSMSMobileNoEmailId = false;
+                string sDispatched = string.Empty;
+                // The legacy layout has no product code field. The other layout puts a 10-byte product
+                // code at 10..19, which moves every later field 10 bytes on. For example, the
+                // reference number sits at 10..21 in the legacy layout and at 20..31 in the other.
+                if (sLegacyIdentifier == "Y")
+				{
+                    strAppCode = Encoding.ASCII.GetString(baProcessedData, 0, 10).TrimEnd(new char[1]);
+                    strReferenceNo = Encoding.ASCII.GetString(baProcessedData, 10, 12).TrimEnd(new char[1]);
+                    if ((strAppCode.Equals(SMSService.strPasswordMailerAppCode) || (strAppCode.Equals(SMSService.strPTNAppCode))))
+                    {
+                        // Password-mailer and PTN records share the 12-byte slot at 22..33 with the
+                        // messaging-utility id. Which variable gets it depends only on the app code.
+                        sPasswordMailerRefNo = Encoding.ASCII.GetString(baProcessedData, 22, 12).TrimEnd(new char[1]);
+                    }
+                    else if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
+                    {
+                        sMessageUtilityId = Encoding.ASCII.GetString(baProcessedData, 22, 12).TrimEnd(new char[1]);
+                    }
+                    strTransactionNo = Encoding.ASCII.GetString(baProcessedData, 34, 70).TrimEnd(new char[1]);
+                    strApplicationNo = Encoding.ASCII.GetString(baProcessedData, 104, 30).TrimEnd(new char[1]);
+                    strBroadcastMessageCodeTemplateCode = Encoding.ASCII.GetString(baProcessedData, 134, 50).TrimEnd(new char[1]);
+                    strMobileNo = Encoding.ASCII.GetString(baProcessedData, 184, 40).TrimEnd(new char[1]);
+                    strCountMobileNo = Encoding.ASCII.GetString(baProcessedData, 224, 12).TrimEnd(new char[1]);
+                    strCountEmailId = Encoding.ASCII.GetString(baProcessedData, 236, 5).TrimEnd(new char[1]);
+                    strReceiverEMailID = Encoding.ASCII.GetString(baProcessedData, 241, 20).TrimEnd(new char[1]);
+                    strSubject = Encoding.ASCII.GetString(baProcessedData, 261, 50).TrimEnd(new char[1]);
+                    strCurProductCode = Encoding.ASCII.GetString(baProcessedData, 311, 12).TrimEnd(new char[1]);
+                    strAllAttachemtns = Encoding.ASCII.GetString(baProcessedData, 323, 800).TrimEnd(new char[1]);
+                    strMessage = Encoding.ASCII.GetString(baProcessedData, 1123, 800).TrimEnd(new char[1]);
+                    // Messaging-utility records reuse the message field with a length of 8000 instead
+                    // of 800, and append more fields after it. In the legacy layout the message runs
+                    // 1123..9122, the generating system code 9123..9172, the mode 9173..9174,
+                    // broadcast codes 9175..9274 and plain text at 9275, so such a record needs at
+                    // least 9276 bytes.
+                    if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
+                    {
+                        strMessage = Encoding.ASCII.GetString(baProcessedData, 1123, 8000).TrimEnd(new char[1]);
+                        strGeneratingSystemCode = Encoding.ASCII.GetString(baProcessedData, 9123, 50).TrimEnd(new char[1]);
+                        strSingleMode = Encoding.ASCII.GetString(baProcessedData, 9173, 2).TrimEnd(new char[1]);
+                        if (!strSingleMode.Trim().Equals("PR"))
+                        {
+
+                            strBroadCastCodes = Encoding.ASCII.GetString(baProcessedData, 9175, 100).TrimEnd(new char[1]);
+                            strPlainText = Encoding.ASCII.GetString(baProcessedData, 9275, 1).TrimEnd(new char[1]);
+                        }
+                    }
                 }
-                else if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
+                else
+				{
+                    strAppCode = Encoding.ASCII.GetString(baProcessedData, 0, 10).TrimEnd(new char[1]);
+                    strProductCode = Encoding.ASCII.GetString(baProcessedData, 10, 10).TrimEnd(new char[1]);
+                    strReferenceNo = Encoding.ASCII.GetString(baProcessedData, 20, 12).TrimEnd(new char[1]);
+                    if ((strAppCode.Equals(SMSService.strPasswordMailerAppCode) || (strAppCode.Equals(SMSService.strPTNAppCode))))
+                    {
+                        sPasswordMailerRefNo = Encoding.ASCII.GetString(baProcessedData, 32, 12).TrimEnd(new char[1]);
+                    }
+                    else if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
+                    {
+                        sMessageUtilityId = Encoding.ASCII.GetString(baProcessedData, 32, 12).TrimEnd(new char[1]);
+                    }
+                    strTransactionNo = Encoding.ASCII.GetString(baProcessedData, 44, 70).TrimEnd(new char[1]);
+                    strApplicationNo = Encoding.ASCII.GetString(baProcessedData, 114, 30).TrimEnd(new char[1]);
+                    strBroadcastMessageCodeTemplateCode = Encoding.ASCII.GetString(baProcessedData, 144, 50).TrimEnd(new char[1]);
+                    strMobileNo = Encoding.ASCII.GetString(baProcessedData, 194, 40).TrimEnd(new char[1]);
+                    strCountMobileNo = Encoding.ASCII.GetString(baProcessedData, 234, 12).TrimEnd(new char[1]);
+                    strCountEmailId = Encoding.ASCII.GetString(baProcessedData, 246, 5).TrimEnd(new char[1]);
+                    strReceiverEMailID = Encoding.ASCII.GetString(baProcessedData, 251, 20).TrimEnd(new char[1]);
+                    strSubject = Encoding.ASCII.GetString(baProcessedData, 271, 50).TrimEnd(new char[1]);
+                    strCurProductCode = Encoding.ASCII.GetString(baProcessedData, 321, 12).TrimEnd(new char[1]);
+                    strAllAttachemtns = Encoding.ASCII.GetString(baProcessedData, 333, 800).TrimEnd(new char[1]);
+                    strMessage = Encoding.ASCII.GetString(baProcessedData, 1133, 800).TrimEnd(new char[1]);
+                    // Same extension as the legacy branch, shifted by 10. The message runs 1133..9132
+                    // and the mode sits at 9183..9184. Broadcast codes (9185..9284) and plain text
+                    // (9285) are read only when the mode is not "PR", so a "PR" record may stop at
+                    // 9185 bytes.
+                    if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
+                    {
+                        strMessage = Encoding.ASCII.GetString(baProcessedData, 1133, 8000).TrimEnd(new char[1]);
+                        strGeneratingSystemCode = Encoding.ASCII.GetString(baProcessedData, 9133, 50).TrimEnd(new char[1]);
+                        strSingleMode = Encoding.ASCII.GetString(baProcessedData, 9183, 2).TrimEnd(new char[1]);
+                        if (!strSingleMode.Trim().Equals("PR"))
+                        {
+                            strBroadCastCodes = Encoding.ASCII.GetString(baProcessedData, 9185, 100).TrimEnd(new char[1]);
+                            strPlainText = Encoding.ASCII.GetString(baProcessedData, 9285, 1).TrimEnd(new char[1]);
+                        }
+                    }
+                }
+           
+                // When API sending is off, nothing is sent here. The dispatch flag stays false, so the
+                // log row below records "N".
+                if (strSMSThroughAPI.ToUpper().Equals("Y"))
                 {
-                    if (strSingleMode.Trim().Equals("PR"))
+                    if ((strAppCode.Equals(SMSService.strPasswordMailerAppCode) || (strAppCode.Equals(SMSService.strPTNAppCode))))
                     {
                         blnSendSMSMobileNoEmailId = Function.SendMessageThroughAPI(strMobileNo, strMessage, false);
                     }
-                    else
+                    else if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
                     {
-                        // The broadcast path does not set the send result. Such records are also
-                        // not logged below, because only "PR" mode is logged for the messaging
-                        // utility.
-                        Function.ProcessBroadcastMessage(sMessageUtilityId, strReferenceNo, strCurProductCode, strReceiverEMailID, strCountEmailId, strMobileNo, strSubject, strMessage, strBroadCastCodes, strPlainText, strGeneratingSystemCode);
+                        if (strSingleMode.Trim().Equals("PR"))
+                        {
+                            blnSendSMSMobileNoEmailId = Function.SendMessageThroughAPI(strMobileNo, strMessage, false);
+                        }
+                        else
+                        {
+                            // The broadcast path does not set the send result. Such records are also
+                            // not logged below, because only "PR" mode is logged for the messaging
+                            // utility.
+                            Function.ProcessBroadcastMessage(sMessageUtilityId, strReferenceNo, strCurProductCode, strReceiverEMailID, strCountEmailId, strMobileNo, strSubject, strMessage, strBroadCastCodes, strPlainText, strGeneratingSystemCode);
+                        }
                     }
                 }
-            }
 
-            if (blnSendSMSMobileNoEmailId)
-            {
-                sDispatched = "Y";
-            }
-            else
-            {
-                sDispatched = "N";
-            }
-
-            // Password-mailer and PTN logging parse the product code with Convert.ToInt32. A
-            // non-numeric or empty value throws and ends this work item without a log row. Records
-            // whose app code matches none of the configured codes are not logged.
-            if (strAppCode.Equals(SMSService.strPasswordMailerAppCode))
-            {
-                Function.InsertPasswordMailerLog(Convert.ToInt32(strProductCode), strConnection, strReferenceNo, sPasswordMailerRefNo, strTransactionNo, strApplicationNo, "SMS", strBroadcastMessageCodeTemplateCode, strMobileNo, sDispatched);
-                return;
-            }
-            else if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
-            {
-                // Only single-recipient ("PR") messages get a log row here.
-                if (strSingleMode.Trim().Equals("PR"))
+                if (blnSendSMSMobileNoEmailId)
                 {
-                    Function.InsertMessageUtilityMailerLog(strConnection, strCountMobileNo, sMessageUtilityId, strReferenceNo, strCurProductCode, strReceiverEMailID, strCountEmailId, strMobileNo, "SMS", strSubject, strMessage, strAllAttachemtns, sDispatched, strGeneratingSystemCode);
+                    sDispatched = "Y";
+                }
+                else
+                {
+                    sDispatched = "N";
+                }
+
+                // Password-mailer and PTN logging parse the product code with Convert.ToInt32. A
+                // non-numeric or empty value throws and ends this work item without a log row. Records
+                // whose app code matches none of the configured codes are not logged.
+                if (strAppCode.Equals(SMSService.strPasswordMailerAppCode))
+                {
+                    Function.InsertPasswordMailerLog(Convert.ToInt32(strProductCode), strConnection, strReferenceNo, sPasswordMailerRefNo, strTransactionNo, strApplicationNo, "SMS", strBroadcastMessageCodeTemplateCode, strMobileNo, sDispatched);
+                    return;
+                }
+                else if (strAppCode.Equals(SMSService.strMessagingUtilityAppCode))
+                {
+                    // Only single-recipient ("PR") messages get a log row here.
+                    if (strSingleMode.Trim().Equals("PR"))
+                    {
+                        Function.InsertMessageUtilityMailerLog(strConnection, strCountMobileNo, sMessageUtilityId, strReferenceNo, strCurProductCode, strReceiverEMailID, strCountEmailId, strMobileNo, "SMS", strSubject, strMessage, strAllAttachemtns, sDispatched, strGeneratingSystemCode);
+                    }
+                }
+                else if ((strAppCode.Equals(SMSService.strPTNAppCode)))
+                {
+                    Function.InsertPTNMailerLog(Convert.ToInt32(strProductCode), strConnection, strReferenceNo, sPasswordMailerRefNo, strTransactionNo, strApplicationNo, "SMS", strBroadcastMessageCodeTemplateCode, strMobileNo, sDispatched);
                 }
             }
-            else if ((strAppCode.Equals(SMSService.strPTNAppCode)))
+            catch (Exception exception1)
             {
-                Function.InsertPTNMailerLog(Convert.ToInt32(strProductCode), strConnection, strReferenceNo, sPasswordMailerRefNo, strTransactionNo, strApplicationNo, "SMS", strBroadcastMessageCodeTemplateCode, strMobileNo, sDispatched);
+                LogWriter.WriteLog("SMSService.cs", "ProcessReadQueueData()", exception1.ToString());
             }
         }
 

@@ -55,6 +55,14 @@ namespace SMSService.Tests
         }
 
         [Fact]
+        public void FailingRecordsAreLoggedAndTheNextRecordIsStillSent()
+        {
+            byte[] baBlankProductCode = Record(1933, "PWDMAILER", "");
+            Array.Clear(baBlankProductCode, 10, 10);
+            Assert.Equal(new[] { "9800000001:Y" }, Dispatch("tblPasswordMailerLog", Record(1933, "PWDMAILER", ""), 1, "Y", new byte[10], new byte[100], baBlankProductCode));
+        }
+
+        [Fact]
         public void RecordSentAfterStopStaysOnTheQueue()
         {
             TestService objService = new TestService();
@@ -102,10 +110,11 @@ namespace SMSService.Tests
         }
 
         /// <summary>
-        /// Starts the service with gateway sending set to strSMSThroughAPI, queues the record and
-        /// returns "mobile:dispatched" for each log row of its reference number, once iRows are in.
+        /// Starts the service with gateway sending set to strSMSThroughAPI, queues any failing records
+        /// and then the record, and returns "mobile:dispatched" for each log row of its reference
+        /// number, once iRows are in.
         /// </summary>
-        private static List<string> Dispatch(string strTable, byte[] baRecord, int iRows, string strSMSThroughAPI)
+        private static List<string> Dispatch(string strTable, byte[] baRecord, int iRows, string strSMSThroughAPI, params byte[][] arrFailingRecords)
         {
             TestService objService = new TestService();
             global::SMSService.SMSService.dConfigValue["SMSService_SMS_THROUGH_API"] = strSMSThroughAPI;
@@ -114,6 +123,10 @@ namespace SMSService.Tests
             {
                 using (MessageQueue objQueue = new MessageQueue(strQueuePath))
                 {
+                    foreach (byte[] baFailingRecord in arrFailingRecords)
+                    {
+                        objQueue.Send(new Message(baFailingRecord, new BinaryMessageFormatter()));
+                    }
                     objQueue.Send(new Message(baRecord, new BinaryMessageFormatter()));
                 }
                 List<string> lstRows = new List<string>();
