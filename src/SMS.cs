@@ -136,9 +136,9 @@ namespace SMSService
                     this.thSendData.Start();
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                LogWriter.WriteLog("SMSService.cs", "OnStart()", exception1.ToString());
+                LogWriter.WriteLog("SMSService.cs", "OnStart()", ex.ToString());
             }
         }
 
@@ -152,9 +152,9 @@ namespace SMSService
                 this.bContinue = false;
                 LogWriter.WriteLog("SMSService.cs", "OnStop()", "SMS Service Stopped Successfully");
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                LogWriter.WriteLog("SMSService.cs", "OnStop()", exception1.ToString());
+                LogWriter.WriteLog("SMSService.cs", "OnStop()", ex.ToString());
             }
         }
 
@@ -188,9 +188,9 @@ namespace SMSService
                             // not guaranteed to match queue order.
                             ThreadPool.QueueUserWorkItem(new WaitCallback(this.ProcessReadQueueData), buffer);
                         }
-                        catch (Exception exception1)
+                        catch (Exception ex)
                         {
-                            LogWriter.WriteLog("SMSService.cs", "SMSSender", exception1.ToString().Trim());
+                            LogWriter.WriteLog("SMSService.cs", "SMSSender", ex.ToString().Trim());
                         }
                     }
                     else
@@ -199,9 +199,9 @@ namespace SMSService
                     }
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                LogWriter.WriteLog("SMSService.cs", "SMSSender", exception1.ToString().Trim());
+                LogWriter.WriteLog("SMSService.cs", "SMSSender", ex.ToString().Trim());
             }
         }
 
@@ -212,7 +212,7 @@ namespace SMSService
         /// </summary>
         private bool LoadConfigFile()
         {
-            bool flag = false;
+            bool bLoaded = false;
             DataFetcher objData = new DataFetcher(this.strConnection);
             try
             {
@@ -257,15 +257,15 @@ namespace SMSService
                                 }
                             }
 
-                            flag = true;
+                            bLoaded = true;
                         }
                     }
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                LogWriter.WriteLog("SMSService.cs", "LoadConfigFile()", exception1.ToString());
-                flag = false;
+                LogWriter.WriteLog("SMSService.cs", "LoadConfigFile()", ex.ToString());
+                bLoaded = false;
             }
             finally
             {
@@ -274,7 +274,7 @@ namespace SMSService
                     objData.CloseConnection();
                 }
             }
-            return flag;
+            return bLoaded;
         }
 
         /// <summary>
@@ -451,9 +451,9 @@ namespace SMSService
                     Function.InsertPTNMailerLog(Convert.ToInt32(strProductCode), strConnection, strReferenceNo, sPasswordMailerRefNo, strTransactionNo, strApplicationNo, "SMS", strBroadcastMessageCodeTemplateCode, strMobileNo, sDispatched);
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                LogWriter.WriteLog("SMSService.cs", "ProcessReadQueueData()", exception1.ToString());
+                LogWriter.WriteLog("SMSService.cs", "ProcessReadQueueData()", ex.ToString());
             }
         }
 
@@ -463,27 +463,27 @@ namespace SMSService
         /// </summary>
         private string Decrypting(string sDatatoDecrypt)
         {
-            string str6;
+            string strDecrypted;
             try
             {
                 byte[] key = Encoding.ASCII.GetBytes("KEY_HERE");
                 byte[] iv = Encoding.ASCII.GetBytes("IV__HERE");
                 ICryptoTransform cryptoTransform = new DESCryptoServiceProvider().CreateDecryptor(key, iv);
                 byte[] data = Convert.FromBase64String(sDatatoDecrypt);
-                MemoryStream stream1 = new MemoryStream();
-                CryptoStream stream = new CryptoStream(stream1, cryptoTransform, CryptoStreamMode.Write);
-                stream.Write(data, 0, data.Length);
-                stream.FlushFinalBlock();
-                stream.Close();
-                str6 = Encoding.UTF8.GetString(stream1.ToArray());
+                MemoryStream memoryStream = new MemoryStream();
+                CryptoStream cryptoStream = new CryptoStream(memoryStream, cryptoTransform, CryptoStreamMode.Write);
+                cryptoStream.Write(data, 0, data.Length);
+                cryptoStream.FlushFinalBlock();
+                cryptoStream.Close();
+                strDecrypted = Encoding.UTF8.GetString(memoryStream.ToArray());
 
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                str6 = string.Empty;
-                LogWriter.WriteLog("SMSService.cs", "Decrypting()", exception1.ToString());
+                strDecrypted = string.Empty;
+                LogWriter.WriteLog("SMSService.cs", "Decrypting()", ex.ToString());
             }
-            return str6;
+            return strDecrypted;
         }
 
         protected override void Dispose(bool disposing)
