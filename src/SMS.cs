@@ -25,7 +25,7 @@ namespace SMSService
         private string strConnection = string.Empty;
         private static string strPasswordMailerAppCode = "";
         private static string strPTNAppCode = "";
-        private System.Threading.Thread thSendData;
+        private Thread thSendData;
         private int intTimer;
         private static int iMaxConcurrentThreads;
         public static Dictionary<string, string> dConfigValue;
@@ -41,12 +41,12 @@ namespace SMSService
             this.InitializeComponent();
             // Settings come from SingleConStrings.DAT in the executable's folder, filtered by
             // product "30".
-            dConfigValue = GenericConfigManager.PopulateConfigParamsForProduct(System.Windows.Forms.Application.StartupPath + @"\SingleConStrings.DAT", "30");
+            dConfigValue = GenericConfigManager.PopulateConfigParamsForProduct(Application.StartupPath + @"\SingleConStrings.DAT", "30");
             this.intTimer = Convert.ToInt32(dConfigValue["SMSService_ServiceTimer"]);
-            strPasswordMailerAppCode = dConfigValue["SMSService_PasswordMailerAppCode"].ToString().Trim();
-            strMessagingUtilityAppCode = dConfigValue["SMSService_MessagingUtilityAppCode"].ToString().Trim();
-            strPTNAppCode = dConfigValue["SMSService_PTNAppCode"].ToString().Trim();
-            iMaxConcurrentThreads = Convert.ToInt32(dConfigValue["SMSService_MAX_CONCURRENT_THREADS"].ToString());
+            strPasswordMailerAppCode = dConfigValue["SMSService_PasswordMailerAppCode"].Trim();
+            strMessagingUtilityAppCode = dConfigValue["SMSService_MessagingUtilityAppCode"].Trim();
+            strPTNAppCode = dConfigValue["SMSService_PTNAppCode"].Trim();
+            iMaxConcurrentThreads = Convert.ToInt32(dConfigValue["SMSService_MAX_CONCURRENT_THREADS"]);
         }
 
         protected override void OnStart(string[] args)
@@ -85,7 +85,7 @@ namespace SMSService
                     }
                     catch (Exception ex)
                     {
-                        LogWriter.WriteLog("SMSService.cs", "OnStart", ex.Message.ToString());
+                        LogWriter.WriteLog("SMSService.cs", "OnStart", ex.Message);
                         Thread.Sleep(10000);
                     }
                 }
@@ -104,7 +104,7 @@ namespace SMSService
                     }
                     catch (Exception ex)
                     {
-                        if (ex.Message.ToString().Trim().ToUpper().Contains("MESSAGE QUEUE SERVICE IS NOT AVAILABLE"))
+                        if (ex.Message.Trim().ToUpper().Contains("MESSAGE QUEUE SERVICE IS NOT AVAILABLE"))
                         {
                             LogWriter.WriteLog("SchedulingService.cs", "OnStart", "Message Queue service is not available");
                             Thread.Sleep(1000);
@@ -131,7 +131,7 @@ namespace SMSService
                     // Worker and I/O completion limits are both set from configuration. The
                     // framework rejects a value below the processor count and keeps its previous
                     // limits in that case.
-                    System.Threading.ThreadPool.SetMaxThreads(iMaxConcurrentThreads, iMaxConcurrentThreads);
+                    ThreadPool.SetMaxThreads(iMaxConcurrentThreads, iMaxConcurrentThreads);
                     this.thSendData = new Thread(new ThreadStart(this.SMSSender));
                     this.thSendData.Start();
                 }
@@ -178,11 +178,9 @@ namespace SMSService
                     {
                         try
                         {
-                            byte[] buffer = new byte[9300];
                             string strData = ObjRead.ReadToByteString();
-                            // The preallocated 9300-byte array is replaced here. The buffer length is
-                            // the byte length of the record string.
-                            buffer = Encoding.ASCII.GetBytes(strData);
+                            // The buffer length is the byte length of the record string.
+                            byte[] buffer = Encoding.ASCII.GetBytes(strData);
                             Encoding.ASCII.GetString(buffer, 10, 12).TrimEnd(new char[1]);
                             // Each record is processed concurrently on the pool. Processing order is
                             // not guaranteed to match queue order.
@@ -243,17 +241,16 @@ namespace SMSService
                             // Only the exact value "Y" (case-insensitive after trimming) enables
                             // gateway sending. ProcessReadQueueData checks this same field for
                             // every record.
-                            this.strSMSThroughAPI = dConfigValue["SMSService_SMS_THROUGH_API"].ToString().Trim().ToUpper();
+                            this.strSMSThroughAPI = dConfigValue["SMSService_SMS_THROUGH_API"].Trim().ToUpper();
                             if (this.strSMSThroughAPI.Equals("Y"))
                             {
                                 if (dsData.Tables[0].Rows.Count > 0)
                                 {
-                                    string strProductMsgFix = "product=1";
                                     Function.STR_API_URL = dsData.Tables[0].Rows[0]["sAPIURL"].ToString();
                                     Function.STR_API_METHOD = dsData.Tables[0].Rows[0]["sMethod"].ToString();
                                     Function.STR_API_CONTENTTYPE = dsData.Tables[0].Rows[0]["sContentType"].ToString();
-                                    Function.STR_API_USERAGENT = dConfigValue["SMSService_API_USER_AGENT"].ToString();
-                                    Function.STR_API_MSGFIXPART = strProductMsgFix;
+                                    Function.STR_API_USERAGENT = dConfigValue["SMSService_API_USER_AGENT"];
+                                    Function.STR_API_MSGFIXPART = "product=1";
                                 }
                             }
 

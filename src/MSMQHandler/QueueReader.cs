@@ -25,7 +25,7 @@ namespace MSMQHandler
             this.objQueue.Formatter = new BinaryMessageFormatter();
             try
             {
-                bool bAvailable = this.IsDataAvailable;
+                _ = this.IsDataAvailable;
             }
             catch (Exception ex) when (ex.GetType().Name == "BrokerUnreachableException")
             {

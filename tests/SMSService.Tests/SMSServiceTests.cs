@@ -173,7 +173,7 @@ namespace SMSService.Tests
                 this.OnStart(new string[0]);
             }
 
-            public void Stop()
+            public new void Stop()
             {
                 this.OnStop();
             }
